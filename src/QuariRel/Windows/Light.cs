@@ -1,0 +1,13 @@
+/*
+ * Four indicator colours; Gray is the zero value and therefore the default of an unset field.
+ */
+namespace QuariRel.Windows
+{
+    public enum Light
+    {
+        Gray,
+        Green,
+        Yellow,
+        Red
+    }
+}
