@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -14,6 +15,9 @@ internal static class Program
     static void Main(string[] args)
     {
         using var mutex = new Mutex(true, @"Global\QuariRel", out bool ilkKopya);
+        // Mono'da adlı mutex başka süreçten görünmez; veri klasöründeki dosya kilidi görünür.
+        using var kilit = new FileStream(Path.Combine(AgentSettings.DataDirectory, "calisiyor.kilit"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { kilit.Lock(0, 1); } catch (IOException) { ilkKopya = false; }
         try
         {
             if (!ilkKopya)

@@ -81,7 +81,7 @@ namespace QuariRel.Windows
                 if (received <= 0) break;
                 offset = (byte)(offset + received);
             }
-            taxRatesX100.AddRange(rates.Take(offset).Select(r => r.taxRate));
+            taxRatesX100.AddRange(rates.Take(offset).Select(r => (int)r.taxRate));
             return 0;
         }
 
