@@ -51,6 +51,7 @@ namespace QuariRel.Windows.UI
             var output = new GroupBox { Text = "Sonuç", Dock = DockStyle.Fill, Padding = new Padding(6) };
             output.Controls.Add(_output);
             split.Panel2.Controls.Add(output);
+            Shown += (s, e) => output.PerformLayout(); // Mono: iç içe Dock ilk açılışta yeniden yerleşmiyor
             Controls.Add(split);
         }
 
