@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using QuariRel.Core.Config;
 using QuariRel.Core.Fiscal;
@@ -26,16 +28,20 @@ namespace QuariRel.Tests
         }
 
         [Fact]
-        public void Signs_in_picks_the_only_device_prints_a_job_and_reports_it_once()
+        public async Task Signs_in_picks_the_only_device_prints_a_job_and_reports_it_once()
         {
             using var rig = new DeviceRig();
             using var server = new SelneNoFixture();
             new ResultStore(rig.Dir).Add(JobResult.Fail("eski", 0, "Daha önce bildirilemedi.", JobOutcome.Failed));
             var settings = new AgentSettings { ApiBaseUrl = server.BaseUrl, TenantHost = "demo.selneno.example" };
+            rig.Connect();
+            rig.Device(d => d["Registrations"][0]["ExpireDate"] = DateTime.Today.AddDays(10).ToString("yyyyMMdd"));
             using var host = new AgentHost(settings);
+            var notices = new ConcurrentQueue<string>();
+            host.Notify += (title, text, error) => notices.Enqueue(title + ": " + text);
             host.Start();
 
-            var login = host.LoginAsync("kasa@demo", "kasa123", null).GetAwaiter().GetResult();
+            var login = await host.LoginAsync("kasa@demo", "kasa123", null);
             Assert.Equal("Merkez Şube", login.BranchName);
             var saved = AgentSettings.Load();
             Assert.True(saved.HasLogin);
@@ -43,6 +49,7 @@ namespace QuariRel.Tests
             Assert.Equal("kasa123", Secrets.Unprotect(saved.PasswordProtected));
 
             WaitFor(() => host.Settings.DeviceSerial == "JI20000001" && host.Session.Paired);
+            WaitFor(() => notices.Any(n => n.StartsWith("Hash süresi") && n.Contains("(10 gün)")));
             var reported = Path.Combine(server.ResultFolder, "eski.json");
             WaitFor(() => File.Exists(reported));
 

@@ -38,6 +38,12 @@ namespace QuariRel.Tests
             Assert.Equal(0u, rig.Connect(usb));
             Assert.Equal("COM3", rig.Session.FoundComPort);
 
+            var port = System.IO.Ports.SerialPort.GetPortNames().FirstOrDefault();
+            rig.Device(d => d["SerialPort"] = port ?? "COM3");
+            rig.Connect(new ConnectionPlan { Tcp = false, BaudRate = 115200 });
+            if (port != null) Assert.Equal(port, rig.Session.FoundComPort);
+            else Assert.Contains("port yok", rig.Session.LastError);
+
             Assert.Equal(2064u, rig.Session.Connect(DeviceRig.Tcp(), "JI20000009", string.Empty));
             rig.Device(d => d["Registrations"][0]["ExpireDate"] = "20200101");
             Assert.Equal(2339u, rig.Connect());

@@ -1,7 +1,6 @@
 /*
- * Finds the device's meal-card application for a payment from the brand that SelneNo names.
- * A brand's BKM id stays 0 until it is known from the device's own app list; such a brand is
- * matched by name, under any of its trade names.
+ * Finds the device's meal-card application for a payment from the brand that SelneNo names: by a
+ * BKM number given as digits, else by name, under any of the brand's trade names.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -10,29 +9,22 @@ namespace QuariRel.Core.Fiscal
 {
     public static class MealProviders
     {
-        private sealed class Brand
+        // Markanın ticari adları; hiçbirinin belgelenmiş BKM numarası yok, adıyla eşleşir.
+        private static readonly string[][] Brands =
         {
-            public int BkmId;
-            public string[] Names;
-        }
-
-        private static readonly Brand[] Brands =
-        {
-            new Brand { Names = new[] { "sodexo", "pluxee" } },
-            new Brand { Names = new[] { "ticket", "edenred" } },
-            new Brand { Names = new[] { "multinet" } },
-            new Brand { Names = new[] { "setcard" } },
-            new Brand { Names = new[] { "metropol" } },
-            new Brand { Names = new[] { "paye" } },
+            new[] { "sodexo", "pluxee" },
+            new[] { "ticket", "edenred" },
+            new[] { "multinet" },
+            new[] { "setcard" },
+            new[] { "metropol" },
+            new[] { "paye" },
         };
 
-        /// <summary>Metnin belirttiği BKM numarası: rakamsa kendisi, bilinen markaysa onun numarası, yoksa 0.</summary>
+        /// <summary>Metnin belirttiği BKM numarası: rakamsa kendisi; marka adı ya da başka metinse 0 (adıyla eşleşir).</summary>
         public static int BkmIdOf(string providerOrLabel)
         {
             var text = (providerOrLabel ?? string.Empty).Trim();
-            if (text.Length > 0 && text.All(char.IsDigit))
-                return int.TryParse(text, out var id) ? id : 0;
-            return BrandOf(Fold(text))?.BkmId ?? 0;
+            return text.Length > 0 && text.All(char.IsDigit) && int.TryParse(text, out var id) ? id : 0;
         }
 
         /// <summary>Adı markayla (ya da markanın öteki adıyla) eşleşen uygulama; yoksa null.</summary>
@@ -40,13 +32,8 @@ namespace QuariRel.Core.Fiscal
         {
             var text = Fold(providerOrLabel);
             if (text.Length == 0) return null;
-            var names = BrandOf(text)?.Names ?? new[] { text };
+            var names = Brands.FirstOrDefault(b => b.Any(text.Contains)) ?? new[] { text };
             return apps.FirstOrDefault(a => names.Any(n => Fold(a.Name).Contains(n)));
-        }
-
-        private static Brand BrandOf(string folded)
-        {
-            return folded.Length == 0 ? null : Brands.FirstOrDefault(b => b.Names.Any(folded.Contains));
         }
 
         private static string Fold(string s)
