@@ -28,7 +28,6 @@ namespace SelneNoServer
         public Server(string prefix, string dataFile, string jobFolder, string resultFolder)
         {
             if (!prefix.EndsWith("/", StringComparison.Ordinal)) prefix += "/";
-            Prefix = prefix;
             _basePath = new Uri(prefix).AbsolutePath;
             _data = JObject.Parse(File.ReadAllText(dataFile));
             JobFolder = jobFolder;
@@ -38,7 +37,6 @@ namespace SelneNoServer
             _listener.Prefixes.Add(prefix);
         }
 
-        public string Prefix { get; }
         public string JobFolder { get; }
         public string ResultFolder { get; }
 
