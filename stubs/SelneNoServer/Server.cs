@@ -128,6 +128,7 @@ namespace SelneNoServer
             var name = new string((body.Value<string>("jobId") ?? string.Empty).Where(c => char.IsLetterOrDigit(c) || c == '-' || c == '_').ToArray());
             if (name.Length == 0) name = "sonuc-" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
             File.WriteAllText(Path.Combine(ResultFolder, name + ".json"), body.ToString(Formatting.Indented));
+            if (body.Value<string>("outcome") == "interrupted") Requeue(body.Value<string>("jobId"));
             reply = new JObject { ["ok"] = true };
             return 200;
         }
@@ -231,6 +232,21 @@ namespace SelneNoServer
                 return job;
             }
             return null;
+        }
+
+        /// <summary>Yarıda kalan (interrupted) iş verildi/ altından iş klasörüne geri konur; sonraki poll onu yeniden verir.</summary>
+        private void Requeue(string jobId)
+        {
+            var given = Path.Combine(JobFolder, "verildi");
+            if (string.IsNullOrWhiteSpace(jobId) || !Directory.Exists(given)) return;
+            foreach (var file in Directory.GetFiles(given, "*.json"))
+            {
+                var job = JObject.Parse(File.ReadAllText(file));
+                if (!new[] { "jobId", "id", "reference" }.Any(k => job.Value<string>(k)?.Trim() == jobId)) continue;
+                var back = Path.Combine(JobFolder, Path.GetFileName(file));
+                if (!File.Exists(back)) File.Move(file, back);
+                return;
+            }
         }
 
         private static IEnumerable<JObject> Devices(JObject branch) => (branch["devices"] as JArray ?? new JArray()).OfType<JObject>();
