@@ -1,15 +1,19 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using QuariRel.Core.Config;
 using QuariRel.Core.Fiscal;
 using QuariRel.Core.Storage;
 using QuariRel.Windows;
+using QuariRel.Windows.UI;
 using Xunit;
 
 namespace QuariRel.Tests
@@ -70,5 +74,65 @@ namespace QuariRel.Tests
             Assert.Single(rig.Paper.Split('\n'), l => l.Contains("Simit"));
             Assert.Empty(host.Results.Unreported());
         }
+
+        [Fact]
+        public void Device_moved_by_the_panel_to_the_network_with_no_port_is_reached_on_7500_without_a_local_override()
+        {
+            using var rig = new DeviceRig();
+            using var server = new SelneNoFixture(d => d["branches"][0]["devices"][0]["port"] = 0);
+            var settings = new AgentSettings
+            {
+                ApiBaseUrl = server.BaseUrl, TenantHost = "demo.selneno.example", Username = "kasa@demo",
+                PasswordProtected = Secrets.Protect("kasa123"), BranchId = "merkez", BranchName = "Merkez Şube",
+                DeviceSerial = "JI20000001", DeviceConnection = "usb", DeviceComPort = "COM3", Override = null
+            };
+            using var host = new AgentHost(settings);
+            host.Start();
+
+            WaitFor(() => host.Session.Paired && host.Session.Plan.Tcp);
+            Assert.Equal("Ağ 127.0.0.1:7500", host.Session.Plan.ToString());
+            Assert.Equal(7500, AgentSettings.Load().DevicePort);
+        }
+
+        [Fact]
+        public void Hidden_start_keeps_the_window_on_the_ui_thread_while_the_agent_reports_from_its_own()
+        {
+            using var rig = new DeviceRig();
+            using var server = new SelneNoFixture();
+            var settings = new AgentSettings
+            {
+                ApiBaseUrl = server.BaseUrl, TenantHost = "demo.selneno.example", Username = "kasa@demo",
+                PasswordProtected = Secrets.Protect("kasa123"), BranchId = "merkez", DeviceSerial = "JI20000001", DeviceIp = "127.0.0.1"
+            };
+            using var host = new AgentHost(settings);
+            using var tray = new TrayApp(host, true);
+            var updates = 0;
+            host.StatusChanged += _ => Interlocked.Increment(ref updates); // after the tray's own handler
+            host.Start();
+
+            WaitFor(() => updates > 0);
+            var main = (Form)typeof(TrayApp).GetField("_main", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+            Assert.False(main.Visible);
+            Assert.False(main.InvokeRequired);
+        }
+
+        [Fact]
+        public void Technician_screen_turns_autostart_off_when_the_box_is_cleared()
+        {
+            using var rig = new DeviceRig();
+            using var host = new AgentHost(new AgentSettings());
+            AutoStart.Enable(Application.ExecutablePath);
+            using var form = new TechForm(host);
+            form.Show();
+            var controls = All(form).ToList();
+            var tabs = controls.OfType<TabControl>().Single();
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Ayarlar");
+            controls.OfType<CheckBox>().Single(c => c.Text == "Windows açılınca başlat").Checked = false;
+            controls.OfType<Button>().Single(b => b.Text == "Kaydet").PerformClick();
+            Assert.False(AutoStart.IsEnabled());
+        }
+
+        private static IEnumerable<Control> All(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
     }
 }

@@ -55,6 +55,10 @@ namespace QuariRel.Tests
             Assert.Equal(PaymentKind.Cash, job.Payments[0].Kind);
             Assert.Equal(500, job.Payments[0].Amount);
             Assert.Null(job.ExpectedTotal);
+
+            var blankCharge = FiscalJob.Parse(@"{""id"":""y"",""charge"":"" "",""paymentType"":""NAKIT"",""items"":[{""title"":""A"",""unitAmount"":500,""taxRate"":1000}]}");
+            Assert.Null(blankCharge.ExpectedTotal);
+            Assert.Equal(500, blankCharge.Payments[0].Amount);
         }
 
         [Fact]

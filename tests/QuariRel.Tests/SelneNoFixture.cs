@@ -2,15 +2,26 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
 
 namespace QuariRel.Tests
 {
-    /// <summary>Starts the SelneNo stand-in on a free loopback port with its demo data and empty job/result folders.</summary>
+    /// <summary>Starts the SelneNo stand-in on a free loopback port with its demo data (changed as asked) and empty job/result folders.</summary>
     public sealed class SelneNoFixture : IDisposable
     {
-        public SelneNoFixture()
+        private readonly string _dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selneno.json");
+
+        public SelneNoFixture(Action<JObject> change = null)
         {
             Dir = Path.Combine(Path.GetTempPath(), "quarirel-selneno-" + Guid.NewGuid().ToString("N"));
+            if (change != null)
+            {
+                var data = JObject.Parse(File.ReadAllText(_dataFile));
+                change(data);
+                Directory.CreateDirectory(Dir);
+                _dataFile = Path.Combine(Dir, "selneno.json");
+                File.WriteAllText(_dataFile, data.ToString());
+            }
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -29,7 +40,7 @@ namespace QuariRel.Tests
         public void Restart()
         {
             Server?.Stop();
-            Server = new SelneNoServer.Server(BaseUrl, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selneno.json"), JobFolder, ResultFolder);
+            Server = new SelneNoServer.Server(BaseUrl, _dataFile, JobFolder, ResultFolder);
             Server.Start();
         }
 

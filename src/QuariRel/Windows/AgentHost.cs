@@ -126,7 +126,9 @@ namespace QuariRel.Windows
             Settings.BranchName = response.BranchName;
             Settings.Save();
             _loginInvalid = false;
+            var previous = _api;
             _api = api;
+            _queue.Add(() => previous?.Dispose()); // iş parçacığı elindeki isteği bitirince bırakılır
             Log.Write("SelneNo girişi: " + Settings.Username + " / " + Settings.BranchName + ".");
             Wake();
             return response;
@@ -502,19 +504,22 @@ namespace QuariRel.Windows
         private void UpdateDevice(WiredDevice device)
         {
             if (device == null || device.Serial.Length == 0) return;
+            var port = device.Port > 0 ? device.Port : 7500;
+            var baudRate = device.BaudRate > 0 ? device.BaudRate : 115200;
             var changed = device.Connection != Settings.DeviceConnection ||
                           device.Ip != Settings.DeviceIp ||
-                          device.Port != Settings.DevicePort ||
+                          port != Settings.DevicePort ||
+                          baudRate != Settings.DeviceBaudRate ||
                           device.ComPort != Settings.DeviceComPort;
             if (!changed) return;
             Log.Write($"Panelde bağlantı ayarı değişti: {device.Connection} {device.Ip}:{device.Port} {device.ComPort}.");
             Settings.DeviceConnection = device.Connection;
             Settings.DeviceComPort = device.ComPort;
             Settings.DeviceIp = device.Ip;
-            Settings.DevicePort = device.Port;
-            Settings.DeviceBaudRate = device.BaudRate;
+            Settings.DevicePort = port;
+            Settings.DeviceBaudRate = baudRate;
             Settings.Save();
-            if (!Settings.Override.Enabled)
+            if (Settings.Override?.Enabled != true)
                 Session.Disconnect(); // panelden gelen yeni bağlantıyla yeniden kur
         }
 
@@ -601,7 +606,7 @@ namespace QuariRel.Windows
         private void Drain()
         {
             while (_queue.TryTake(out var action))
-                action();
+                action?.Invoke();
         }
 
         private void Idle(int seconds)
@@ -618,7 +623,7 @@ namespace QuariRel.Windows
             }
         }
 
-        private void Wake() => _queue.Add(() => { });
+        private void Wake() => _queue.Add(null);
 
         private SelneNoApi NewApi() => new SelneNoApi(Settings.ApiBaseUrl, "Windows · QuariRel v" + Version);
 

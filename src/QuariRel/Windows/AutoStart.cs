@@ -16,6 +16,12 @@ namespace QuariRel.Windows
             }
         }
 
+        public static void Disable()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(RunKey, true))
+                key?.DeleteValue(Name, false);
+        }
+
         public static bool IsEnabled()
         {
             using (var key = Registry.CurrentUser.OpenSubKey(RunKey))

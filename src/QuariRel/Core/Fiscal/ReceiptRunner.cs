@@ -75,6 +75,7 @@ namespace QuariRel.Core.Fiscal
                     foreign.JobId = job.JobId;
                     return foreign;
                 }
+                run.Handle = 0; // iptal edilen fişin tutamacı
                 step = StartTicket(run);
                 if (step == Step.Ok && !run.Fresh)
                     return Abort(run, "Cihazdaki açık fiş kapatılamadı; cihazı kontrol edin.");
@@ -149,6 +150,8 @@ namespace QuariRel.Core.Fiscal
             if (run.Plan == null)
                 return Abort(run, planError);
             run.Kind = KindOf(job);
+            if (job.Invoice && _device.CustomerAliases(job.Customer.TaxNo, out var aliases) == 0u && aliases.Count > 0)
+                run.Kind = TicketKind.EInvoice; // başlık basıldıysa SetInvoice atlanır
             run.Notes.Add("Program yeniden açıldı; fiş kaldığı yerden sürdürüldü.");
             return Continue(run);
         }

@@ -106,7 +106,7 @@ namespace QuariRel.Core.Jobs
             // "charge" doğrulama alanı — 0 geçerli bir değer, null/boş sadece "belirtilmedi" demektir.
             job.ReceiptDiscount = (long)Dec(root, "discount", 0m);
             var chargeValue = root["charge"];
-            if (chargeValue != null && chargeValue.Type != Newtonsoft.Json.Linq.JTokenType.Null)
+            if (chargeValue != null && chargeValue.Type != Newtonsoft.Json.Linq.JTokenType.Null && chargeValue.ToString().Trim().Length > 0)
             {
                 job.ExpectedTotal = (long)Math.Round(Dec(root, "charge", 0m) * 100m, MidpointRounding.AwayFromZero);
             }

@@ -304,6 +304,7 @@ namespace QuariRel.Windows.UI
                     s.TenantHost = firm.Text.Trim();
                     s.Save();
                     if (auto.Checked) AutoStart.Enable(Application.ExecutablePath);
+                    else AutoStart.Disable();
                     Write("Ayarlar kaydedildi. API adresi değiştiyse programı yeniden başlatın.");
                 }, true),
                 Ui.Button("SelneNo oturumunu kapat", (o, e) => { _host.SignOut(); Write("Oturum kapatıldı; ana pencereden yeniden giriş yapılmalı."); }, false)));

@@ -25,6 +25,7 @@ namespace QuariRel.Windows.UI
 
             _main = new MainForm(host, OpenTech);
             _main.Icon = _icons[Light.Gray];
+            var handle = _main.Handle; // created here, on the UI thread, before background updates arrive
 
             var menu = new ContextMenuStrip();
             menu.Items.Add("Aç", null, (s, e) => ShowMain());
