@@ -15,6 +15,7 @@ namespace QuariRel.Core.Fiscal
     {
         public const int WholeTicket = 65535;
         private const int UnreachableGiveUpPolls = 10;
+        private const int MaxFooterLines = 10;
 
         private readonly IFiscalDevice _device;
         private readonly IJobJournal _journal;
@@ -387,7 +388,7 @@ namespace QuariRel.Core.Fiscal
 
             if (!run.Ticket.MfPrinted && run.Job.Footer.Count > 0)
             {
-                var lines = run.Job.Footer.Take(UnreachableGiveUpPolls).ToList();
+                var lines = run.Job.Footer.Take(MaxFooterLines).ToList();
                 var footerCode = _device.PrintUserMessages(run.Handle, lines, out _);
                 if (footerCode != 0u)
                     run.Notes.Add("Fiş altı notu basılamadı: " + _device.Describe(footerCode));
