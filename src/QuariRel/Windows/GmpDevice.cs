@@ -169,8 +169,8 @@ namespace QuariRel.Windows
         {
             var request = new ST_E_INVOICE_REQUEST
             {
-                FaturaTipi = 1,
-                ScenarioCode = kind == TicketKind.EInvoice ? (byte)2 : (byte)6,
+                FaturaTipi = (byte)InvoiceType.Satis,
+                ScenarioCode = (byte)(kind == TicketKind.EInvoice ? ScenarioCode.TemelFatura : ScenarioCode.EArsiv),
                 IsIrsaliye = 0,
                 szIrsaliyeNo = string.Empty,
                 szIrsaliyeTarihi = string.Empty,
