@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace QuariRel.Windows.UI
@@ -70,7 +71,7 @@ namespace QuariRel.Windows.UI
                 if (result.RequiresBranchSelection)
                 {
                     _branch.Items.Clear();
-                    _branch.Items.AddRange(System.Linq.Enumerable.ToArray<object>(System.Linq.Enumerable.Cast<object>(result.Branches)));
+                    _branch.Items.AddRange(result.Branches.Cast<object>().ToArray());
                     _branch.DisplayMember = "Name";
                     if (_branch.Items.Count > 0) _branch.SelectedIndex = 0;
                     _branch.Visible = _branchLabel.Visible = true;
