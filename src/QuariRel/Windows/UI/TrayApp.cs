@@ -25,7 +25,7 @@ namespace QuariRel.Windows.UI
 
             _main = new MainForm(host, OpenTech);
             _main.Icon = _icons[Light.Gray];
-            var handle = _main.Handle; // created here, on the UI thread, before background updates arrive
+            _ = _main.Handle; // created here, on the UI thread, before background updates arrive
 
             var menu = new ContextMenuStrip();
             menu.Items.Add("Aç", null, (s, e) => ShowMain());
@@ -52,7 +52,7 @@ namespace QuariRel.Windows.UI
 
         private void OnStatus(AgentStatus status)
         {
-            Ui_(() =>
+            OnUiThread(() =>
             {
                 if (status.Light != _light)
                 {
@@ -69,7 +69,7 @@ namespace QuariRel.Windows.UI
 
         private void OnNotify(string title, string text, bool error)
         {
-            Ui_(() => _tray.ShowBalloonTip(8000, title, text, error ? ToolTipIcon.Error : ToolTipIcon.Info));
+            OnUiThread(() => _tray.ShowBalloonTip(8000, title, text, error ? ToolTipIcon.Error : ToolTipIcon.Info));
         }
 
         private void ShowMain()
@@ -83,7 +83,7 @@ namespace QuariRel.Windows.UI
         {
             if (!_host.Technician)
             {
-                Ui.Error(_main.Visible ? (IWin32Window)_main : null,
+                Ui.Error(_main.Visible ? _main : null,
                     _host.Settings.HasLogin
                         ? "Teknik ekran yalnız SelneNo ekibinin (@selneno.example) girişiyle açılır."
                         : "Teknik ekran için önce SelneNo ekibinden (@selneno.example) bir kullanıcıyla giriş yapın.");
@@ -108,12 +108,12 @@ namespace QuariRel.Windows.UI
         }
 
         /// <summary>Run on the form's thread; status and notifications arrive from background work.</summary>
-        private void Ui_(Action action)
+        private void OnUiThread(Action action)
         {
             if (_main.IsHandleCreated && _main.InvokeRequired) _main.BeginInvoke(action);
             else if (!_main.IsHandleCreated)
             {
-                var h = _main.Handle; // force creation on the UI thread
+                _ = _main.Handle; // force creation on the UI thread
                 _main.BeginInvoke(action);
             }
             else action();
