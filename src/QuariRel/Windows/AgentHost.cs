@@ -555,7 +555,7 @@ namespace QuariRel.Windows
                     ["connection"] = Session.Plan?.ToString() ?? string.Empty,
                     ["comPort"] = Session.FoundComPort,
                     ["zNo"] = tables.ZNo,
-                    ["taxRates"] = new JArray((object)tables.AvailableRates()),
+                    ["taxRates"] = new JArray(tables.AvailableRates()),
                     ["departments"] = new JArray(tables.Departments.Select(d => new JObject
                     {
                         ["index"] = d.Index,

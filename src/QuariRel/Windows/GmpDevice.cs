@@ -366,7 +366,7 @@ namespace QuariRel.Windows
                 LastPaymentError = ((t.LastPaymentErrorMsg ?? string.Empty) + " " + (t.LastPaymentErrorCode ?? string.Empty)).Trim(),
             };
             if (t.stPayment != null)
-                for (int i = 0; i < Math.Min((int)t.numberOfPaymentsInThis, t.stPayment.Length); i++)
+                for (int i = 0; i < Math.Min(t.numberOfPaymentsInThis, t.stPayment.Length); i++)
                 {
                     var p = t.stPayment[i];
                     if (p != null)

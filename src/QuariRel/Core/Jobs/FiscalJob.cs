@@ -106,7 +106,7 @@ namespace QuariRel.Core.Jobs
             // "charge" doğrulama alanı — 0 geçerli bir değer, null/boş sadece "belirtilmedi" demektir.
             job.ReceiptDiscount = (long)Dec(root, "discount", 0m);
             var chargeValue = root["charge"];
-            if (chargeValue != null && chargeValue.Type != Newtonsoft.Json.Linq.JTokenType.Null && chargeValue.ToString().Trim().Length > 0)
+            if (chargeValue != null && chargeValue.Type != JTokenType.Null && chargeValue.ToString().Trim().Length > 0)
             {
                 job.ExpectedTotal = (long)Math.Round(Dec(root, "charge", 0m) * 100m, MidpointRounding.AwayFromZero);
             }
@@ -166,7 +166,7 @@ namespace QuariRel.Core.Jobs
             foreach (var name in names)
             {
                 var value = o[name];
-                if (value != null && value.Type != Newtonsoft.Json.Linq.JTokenType.Null)
+                if (value != null && value.Type != JTokenType.Null)
                 {
                     return value.ToString().Trim();
                 }
@@ -177,8 +177,8 @@ namespace QuariRel.Core.Jobs
         private static decimal Dec(JObject o, string name, decimal fallback)
         {
             var value = o[name];
-            if (value == null || value.Type == Newtonsoft.Json.Linq.JTokenType.Null) return fallback;
-            if (value.Type == Newtonsoft.Json.Linq.JTokenType.Integer || value.Type == Newtonsoft.Json.Linq.JTokenType.Float)
+            if (value == null || value.Type == JTokenType.Null) return fallback;
+            if (value.Type == JTokenType.Integer || value.Type == JTokenType.Float)
             {
                 return value.Value<decimal>();
             }
